@@ -123,21 +123,18 @@ namespace CalroVex.CommsSequence
             var waitingCommand = new WaitCommand();
             BuildWaitCommand(appContextId, appRspMsgCallBack, out waitingCommand);
 
+            var payloadPacket = cmd.ByteList;
             lock (_waitingCommandsLock)
             {
                 // The entry is keyed by the current number before it is incremented, so the
                 // response carrying this number finds it; Add throws if the key is already
                 // waiting, for example after the counter wraps past uint.MaxValue.
                 _waitingCommands.Add(_sequenceNumber, waitingCommand);
+                // The sequence number is inserted into the command's own byte list after the 4-byte
+                // type tag, so cmd.ByteList itself grows by 4 bytes and should not be sent again.
+                BuildSequencePacket(payloadPacket);
+                _sequenceNumber++;
             }
-
-            var payloadPacket = cmd.ByteList;
-            // The sequence number is inserted into the command's own byte list after the 4-byte
-            // type tag, so cmd.ByteList itself grows by 4 bytes and should not be sent again.
-            BuildSequencePacket(payloadPacket);
-            // The increment happens outside the lock, so concurrent sends can race on the counter
-            // and on the key used above.
-            _sequenceNumber++;
 
             var rawPacket = payloadPacket;
             _socketManager.SendBytePacket(rawPacket);
