@@ -120,8 +120,7 @@ namespace CalroVex.CommsSequence
         /// <param name="appRspMsgCallBack">Call back to model to forward the received rsp message</param>
         public void SendWireCommand(WireCommand cmd, uint appContextId, Action<uint, uint, uint, List<byte>> appRspMsgCallBack)
         {
-            var waitingCommand = new WaitCommand();
-            BuildWaitCommand(appContextId, appRspMsgCallBack, out waitingCommand);
+            BuildWaitCommand(appContextId, appRspMsgCallBack, out var waitingCommand);
 
             var payloadPacket = cmd.ByteList;
             lock (_waitingCommandsLock)
@@ -136,8 +135,7 @@ namespace CalroVex.CommsSequence
                 _sequenceNumber++;
             }
 
-            var rawPacket = payloadPacket;
-            _socketManager.SendBytePacket(rawPacket);
+            _socketManager.SendBytePacket(payloadPacket);
         }
 
         /// <summary>
