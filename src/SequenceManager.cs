@@ -299,38 +299,34 @@ namespace CalroVex.CommsSequence
             uint seqNum;
             bool foundWC;
 
-            //Update publisher args here...
-            PublisherEventArgs updatedPeArgs = args;
             try
             {
                 // remove context type
-                updatedPeArgs.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
+                args.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
                     SequenceConstants.ContextTypeLength);
 
                 // get sequence num
-                var packet = updatedPeArgs.StackPacket;
                 // After the tag is stripped the packet starts with the sequence number, then the
                 // sub type, then the status code, each 4 bytes, and each is removed once read so
                 // what remains is only the response data.
-                seqNum = BitConverter.ToUInt32(packet.GetRange(0, SequenceConstants.ContextSequenceLength).ToArray(), 0);
-                updatedPeArgs.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
+                seqNum = BitConverter.ToUInt32(args.StackPacket.GetRange(0, SequenceConstants.ContextSequenceLength).ToArray(), 0);
+                args.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
                     SequenceConstants.ContextSequenceLength);
 
                 // Get sub type, strip off leaving response data
                 var responseSubType = BitConverter.ToUInt32(
-                    updatedPeArgs.StackPacket.GetRange(SequenceConstants.ContextStartOffset,
+                    args.StackPacket.GetRange(SequenceConstants.ContextStartOffset,
                         SequenceConstants.ContextSubTypeLength).ToArray(), 0);
                 args.ResponseSubType = responseSubType;
-                updatedPeArgs.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
+                args.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
                     SequenceConstants.ContextSubTypeLength);
 
                 // Get status code, strip off leaving response data
-                packet = updatedPeArgs.StackPacket;
                 var responseStatusCode = BitConverter.ToUInt32(
-                    packet.GetRange(SequenceConstants.ContextStartOffset,
+                    args.StackPacket.GetRange(SequenceConstants.ContextStartOffset,
                         SequenceConstants.ContextStatusCodeLength).ToArray(), 0);
                 args.ResponseStatusCode = responseStatusCode;
-                updatedPeArgs.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
+                args.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
                     SequenceConstants.ContextStatusCodeLength);
                 
             }
@@ -349,11 +345,11 @@ namespace CalroVex.CommsSequence
                 if (_waitingCommands.ContainsKey(seqNum) == true)
                 {
                     var waitingCommand = _waitingCommands[seqNum];
-                    updatedPeArgs.AppContextId = waitingCommand.AppContextId;
-                    updatedPeArgs.AppResponseCallBack = waitingCommand.AppResponseCallBack;
+                    args.AppContextId = waitingCommand.AppContextId;
+                    args.AppResponseCallBack = waitingCommand.AppResponseCallBack;
 
                     // determine response or call back only type
-                    updatedPeArgs.RxMessageType = (updatedPeArgs.StackPacket.Count > 0)
+                    args.RxMessageType = (args.StackPacket.Count > 0)
                                         ? RxMessageTypes.Response
                                         : RxMessageTypes.CallBackOnly;
 
