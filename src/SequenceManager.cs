@@ -184,7 +184,7 @@ namespace CalroVex.CommsSequence
                     // The first four bytes are read as a little-endian Int32 on typical hardware,
                     // so the case values below are the four ASCII tag characters packed low byte
                     // first; any other tag falls through with the message type left unset.
-                    int rxContextCode = BitConverter.ToInt32(packet.GetRange(0, SequenceConstants.ContextTypeLength).ToArray(), 0);
+                    int rxContextCode = BitConverter.ToInt32(packet.GetRange(SequenceConstants.ContextStartOffset, SequenceConstants.ContextTypeLength).ToArray(), 0);
                     switch (rxContextCode)
                     {
                         // "ACK "
@@ -309,7 +309,7 @@ namespace CalroVex.CommsSequence
                 // After the tag is stripped the packet starts with the sequence number, then the
                 // sub type, then the status code, each 4 bytes, and each is removed once read so
                 // what remains is only the response data.
-                seqNum = BitConverter.ToUInt32(args.StackPacket.GetRange(0, SequenceConstants.ContextSequenceLength).ToArray(), 0);
+                seqNum = BitConverter.ToUInt32(args.StackPacket.GetRange(SequenceConstants.ContextStartOffset, SequenceConstants.ContextSequenceLength).ToArray(), 0);
                 args.StackPacket.RemoveRange(SequenceConstants.ContextStartOffset, 
                     SequenceConstants.ContextSequenceLength);
 
